@@ -1,5 +1,5 @@
 using Menu.Remix;
-using Menu.Remix.MenuModList;
+using static Menu.Remix.MenuModList;
 
 namespace Modpacks
 {

@@ -1,6 +1,6 @@
 using Menu;
 using Menu.Remix;
-using Menu.Remix.MenuModList;
+using static Menu.Remix.MenuModList;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -275,6 +275,7 @@ namespace Modpacks
                 }
             }
             newModpack.ModIds.Remove("RainWorld_BaseGame");
+            newModpack.UnsavedChanges = true;
             ConfigContainer.menuTab.modList.RefreshAllButtons();
             ModdingMenu.instance.ShowAlert($"Created new modpack from {modIds.Count} mods!");
             return newModpack;

@@ -1,3 +1,4 @@
+using Menu;
 using Menu.Remix;
 using Menu.Remix.MixedUI;
 using RWCustom;
