@@ -39,7 +39,7 @@ static class Program
 
         Game = new RainWorld();
         Game.options.ScreenSize = new Vector2(1366f, 768f);
-        Game.Shaders["MenuText"] = new FShader { name = "MenuText" };
+        Game.Shaders["MenuText"] = new FShader();
         Custom.rainWorld = Game;
         Game.OnModsInit();
         OpenMenu();

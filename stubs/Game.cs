@@ -108,7 +108,6 @@ public class FAtlasElement
 
 public class FShader
 {
-    public string name;
 }
 
 public class FNode
@@ -202,7 +201,6 @@ namespace Menu
     public static class MenuColorEffect
     {
         public static readonly Color rgbMediumGrey = new(0.6f, 0.6f, 0.6f);
-        public static readonly Color rgbDarkGrey = new(0.3f, 0.3f, 0.3f);
 
         public static Color MidToDark(this Color color) => Color.Lerp(color, new Color(0f, 0f, 0f), 0.3f);
 
@@ -265,7 +263,6 @@ namespace Menu
         public MenuLabel menuLabel;
         public string signalText;
         public Vector2 pos;
-        public Vector2 size;
         public ButtonBehavior buttonBehav = new();
 
         public SimpleButton(ModdingMenu menu, MenuObject owner, string displayText, string singalText, Vector2 pos, Vector2 size) : base(menu, owner)
@@ -273,7 +270,6 @@ namespace Menu
             menuLabel = new MenuLabel { text = displayText };
             signalText = singalText;
             this.pos = pos;
-            this.size = size;
         }
     }
 
@@ -281,12 +277,10 @@ namespace Menu
     {
         public SimpleButton continueButton;
         public MenuLabel descriptionLabel;
-        public Vector2 pos;
         public Vector2 size;
 
         public DialogBoxNotify(ModdingMenu menu, MenuObject owner, string text, string signalText, Vector2 pos, Vector2 size, bool forceWrapping = false) : base(menu, owner)
         {
-            this.pos = pos;
             this.size = size;
             descriptionLabel = new MenuLabel { text = text };
             continueButton = new SimpleButton(menu, this, "OK", signalText, new Vector2(pos.x + size.x / 2f - 55f, pos.y + 20f), new Vector2(110f, 30f));
@@ -661,16 +655,12 @@ namespace Menu.Remix.MixedUI
 
     public class OpTab
     {
-        public OptionInterface owner;
-        public string name;
         public List<UIelement> items = new();
 
         public event Action OnPreUpdate;
 
         public OpTab(OptionInterface owner, string name = "")
         {
-            this.owner = owner;
-            this.name = name;
         }
 
         public void AddItems(params UIelement[] elements) => items.AddRange(elements);
@@ -698,7 +688,7 @@ namespace Menu.Remix.MixedUI
         // Widths of the stand-in's font: 6 pixels a character.
         public static float GetWidth(string text, bool bigText = false) => (text ?? "").Length * (bigText ? 10f : 6f);
 
-        public static string WrapText(string text, bool bigText, float width, bool ascii = false)
+        public static string WrapText(string text, bool bigText, float width)
         {
             int perLine = Math.Max(1, (int)(width / (bigText ? 10f : 6f)));
             return string.Join("\n", (text ?? "").Split('\n').SelectMany(line =>
@@ -706,17 +696,14 @@ namespace Menu.Remix.MixedUI
         }
     }
 
+    /// <summary>A rect drawn in its container, which keeps it.</summary>
     public class DyeableRect : FNode
     {
-        public Vector2 pos;
-        public Vector2 size;
         public Vector2 addSize;
         public Color colorEdge;
 
         public DyeableRect(FContainer container, Vector2 pos, Vector2 size, bool filled = true)
         {
-            this.pos = pos;
-            this.size = size;
             container.AddChild(this);
         }
 
@@ -792,7 +779,6 @@ namespace Menu.Remix.MixedUI
 
     public class UIconfig : UIfocusable
     {
-        public ConfigurableBase cfgEntry;
         private string _value = "";
 
         public event OnValueChangeHandler OnValueUpdate;
@@ -800,7 +786,6 @@ namespace Menu.Remix.MixedUI
 
         public UIconfig(ConfigurableBase config, Vector2 pos, Vector2 size) : base(pos, size)
         {
-            cfgEntry = config;
         }
 
         /// <summary>A change raises OnValueUpdate, then OnValueChanged.</summary>
@@ -916,13 +901,11 @@ namespace Menu.Remix.MixedUI
 
         public string text;
         public Color color = MenuColorEffect.rgbMediumGrey;
-        public FLabelAlignment alignment;
         public LabelVAlignment verticalAlignment;
 
         public OpLabel(Vector2 pos, Vector2 size, string text = "", FLabelAlignment alignment = FLabelAlignment.Center, bool bigText = false) : base(pos, size)
         {
             this.text = text;
-            this.alignment = alignment;
         }
     }
 

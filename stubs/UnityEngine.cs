@@ -20,8 +20,6 @@ namespace UnityEngine
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
 
         public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-
-        public override string ToString() => $"({x}, {y})";
     }
 
     public struct Color

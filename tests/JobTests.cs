@@ -26,6 +26,8 @@ public class JobTests
         Assert.Matches(@"^Buttons: SAVE \| REVERT \| EXIT \| \d/\d MODS \| BACK$", Line(o[5], "Buttons:"));
         Assert.Contains("Menu: interface 0 (stats) tab 2", o[5]);
         Assert.Contains("modpack \"Disk Pack\" \"2 mods\" [x]", o[5]);
+        Assert.Contains("button \"NEW EMPTY\"", o[5]);
+        Assert.Contains("image ModpacksTitle", o[5]);
         Assert.Contains("modpack \"Other Pack\" \"1 mods\" [ ]", o[5]);
     }
 
