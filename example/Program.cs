@@ -244,8 +244,11 @@ static class Program
     private static OpRect FindModpack(string name) =>
         (OpRect)ShownElements().FirstOrDefault(x => ModpackName(x) == name) ?? throw new ArgumentException($"No modpack '{name}' on screen.");
 
-    private static T Inside<T>(OpRect rect) where T : UIelement => ShownElements().OfType<T>().First(x => x.scrollBox == rect.scrollBox
-        && x.pos.x >= rect.pos.x && x.pos.y >= rect.pos.y && x.pos.x < rect.pos.x + rect.size.x && x.pos.y < rect.pos.y + rect.size.y);
+    /// <summary>A modpack's check box and wrench: the elements placed inside its rect, in its scroll box.</summary>
+    private static bool IsInside(UIelement element, UIelement rect) => element is UIfocusable && element.scrollBox != null && element.scrollBox == rect.scrollBox
+        && element.pos.x >= rect.pos.x && element.pos.y >= rect.pos.y && element.pos.x < rect.pos.x + rect.size.x && element.pos.y < rect.pos.y + rect.size.y;
+
+    private static T Inside<T>(OpRect rect) where T : UIelement => ShownElements().OfType<T>().First(x => IsInside(x, rect));
 
     private static string ColorName(Color color) =>
         color.Equals(ModButton.cRequire) ? "require" : color.Equals(ModButton.cDark) ? "dark" : color.Equals(ModButton.cGrey) ? "grey" : color.Equals(ModButton.cSelected) ? "white" : $"({color.r:0.##}, {color.g:0.##}, {color.b:0.##})";
@@ -258,8 +261,7 @@ static class Program
         Console.WriteLine($"Menu: interface {container.activeMod} ({container.interfaces[container.activeMod].mod?.id ?? "stats"}) tab {container.activeTab}, mode {container._Mode}");
         Console.WriteLine("Buttons: " + string.Join(" | ", ConfigContainer.menuTab.items.Where(x => !x.IsHidden).OfType<OpSimpleButton>().Select(x => x._label.text + Greyed(x.greyedOut))));
         List<UIelement> tab = (container.ShownTab?.items ?? new List<UIelement>()).Where(x => !x.IsHidden).ToList();
-        List<UIelement> inRects = tab.Where(x => ModpackName(x) != null).SelectMany(x => tab.Where(y => y is UIfocusable && y.scrollBox != null && y.scrollBox == x.scrollBox
-            && y.pos.x >= x.pos.x && y.pos.y >= x.pos.y && y.pos.x < x.pos.x + x.size.x && y.pos.y < x.pos.y + x.size.y)).ToList();
+        List<UIelement> inRects = tab.Where(x => ModpackName(x) != null).SelectMany(x => tab.Where(y => IsInside(y, x))).ToList();
         foreach (UIelement element in tab.Except(inRects))
         {
             string text = element switch
