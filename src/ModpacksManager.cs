@@ -82,7 +82,14 @@ namespace Modpacks
                     {
                         Formatting = Formatting.Indented
                     });
-                    settingsJsonData = serializer.Deserialize<SettingsJsonData>(reader);
+                    try
+                    {
+                        settingsJsonData = serializer.Deserialize<SettingsJsonData>(reader);
+                    }
+                    catch (JsonException)
+                    {
+                        settingsJsonData = null;
+                    }
 
                     if (settingsJsonData != null)
                     {
@@ -144,7 +151,15 @@ namespace Modpacks
                 {
                     Formatting = Formatting.Indented
                 });
-                ModpackJsonData modpackJsonData = serializer.Deserialize<ModpackJsonData>(reader);
+                ModpackJsonData modpackJsonData;
+                try
+                {
+                    modpackJsonData = serializer.Deserialize<ModpackJsonData>(reader);
+                }
+                catch (JsonException)
+                {
+                    modpackJsonData = null;
+                }
                 // Malformed or empty files still load as an unnamed pack, and the hash comes from
                 // the file name.
                 string name = modpackJsonData?.Name ?? "";

@@ -29,8 +29,10 @@ static class SteamAPIIntegration
         {
             var text = Menu.Remix.UniClipboard.GetText();
             // Only what follows the first "id=" is parsed. Extra parameters after it make TryParse
-            // fail. Null text or a missing marker raises an exception, which the catch turns into
-            // false.
+            // fail. A missing marker gives false, and null text raises an exception, which the
+            // catch turns into false.
+            if (text.IndexOf("id=") < 0)
+                return false;
             var substr = text.Substring(text.IndexOf("id=") + 3);
             if (uint.TryParse(substr, out var idUInt))
             {
@@ -55,16 +57,20 @@ static class SteamAPIIntegration
         SteamUGC.SetReturnChildren(query, true);
         SteamUGC.SetReturnAdditionalPreviews(query, true);
         var result = SteamUGC.SendQueryUGCRequest(query);
-        // The handle is released once the query is sent, and the result is matched through the
-        // returned call handle.
-        SteamUGC.ReleaseQueryUGCRequest(query);
-
+        // The result is matched through the returned call handle; the query handle is released
+        // once its results are read.
         CollectionQueryCallback.Set(result);
     }
 
     static void OnQueryResult(SteamUGCQueryCompleted_t result, bool IOfailure)
     {
-        // IOfailure is not checked. Index 0 is the only item queried.
+        // A failed query is released and dropped, so the dialog times out. Index 0 is the only
+        // item queried.
+        if (IOfailure || result.m_eResult != EResult.k_EResultOK)
+        {
+            SteamUGC.ReleaseQueryUGCRequest(result.m_handle);
+            return;
+        }
         SteamUGC.GetQueryUGCResult(result.m_handle, 0, out SteamUGCDetails_t Details);
         Plugin.Logger?.LogDebug($"Type        {Details.m_eFileType}");
         Plugin.Logger?.LogDebug($"Title       {Details.m_rgchTitle}");
@@ -74,6 +80,7 @@ static class SteamAPIIntegration
         PublishedFileId_t[] ids = new PublishedFileId_t[Details.m_unNumChildren];
         // The array is sized from NumChildren so it receives every child id.
         SteamUGC.GetQueryUGCChildren(result.m_handle, 0, ids, Details.m_unNumChildren);
+        SteamUGC.ReleaseQueryUGCRequest(result.m_handle);
 
         Data = new WorkshopCollectionData()
         {

@@ -1,6 +1,7 @@
 // Stand-in for Steam (Steamworks): the Workshop (UGC) queries the mod makes. Published items are
 // served from <game folder>/workshop/<id>.txt (first line the title, then one child's workshop id
-// a line). With no workshop/ folder Steam is offline and no query is ever answered.
+// a line); a query for an item with no file fails. With no workshop/ folder Steam is offline and
+// no query is ever answered.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -31,6 +32,13 @@ namespace Steamworks
     public struct SteamUGCQueryCompleted_t
     {
         public UGCQueryHandle_t m_handle;
+        public EResult m_eResult;
+    }
+
+    public enum EResult
+    {
+        k_EResultOK = 1,
+        k_EResultFileNotFound = 9
     }
 
     public enum EWorkshopFileType
@@ -83,7 +91,6 @@ namespace Steamworks
                 Waiting.Remove(call);
                 Answers.Remove(call);
                 callback(answer);
-                SteamUGC.Answered(answer);
             }
         }
     }
@@ -94,8 +101,6 @@ namespace Steamworks
         {
             public PublishedFileId_t[] Ids;
             public bool ReturnChildren;
-            public bool Sent;
-            public bool Released;
         }
 
         private static readonly Dictionary<ulong, Query> Queries = new();
@@ -124,26 +129,14 @@ namespace Steamworks
             var call = new SteamAPICall_t { m_SteamAPICall = ++LastHandle };
             if (Directory.Exists(WorkshopPath) && Queries.TryGetValue(handle.m_UGCQueryHandle, out Query query))
             {
-                query.Sent = true;
-                SteamAPI.Answers[call.m_SteamAPICall] = new SteamUGCQueryCompleted_t { m_handle = handle };
+                bool found = query.Ids.All(x => File.Exists(Path.Combine(WorkshopPath, x.m_PublishedFileId + ".txt")));
+                SteamAPI.Answers[call.m_SteamAPICall] = new SteamUGCQueryCompleted_t { m_handle = handle, m_eResult = found ? EResult.k_EResultOK : EResult.k_EResultFileNotFound };
             }
             return call;
         }
 
-        /// <summary>A query that waits for its answer stays readable until that answer is handed on.</summary>
-        public static bool ReleaseQueryUGCRequest(UGCQueryHandle_t handle)
-        {
-            if (!Queries.TryGetValue(handle.m_UGCQueryHandle, out Query query)) return false;
-            query.Released = true;
-            if (!query.Sent) Queries.Remove(handle.m_UGCQueryHandle);
-            return true;
-        }
-
-        internal static void Answered(object answer)
-        {
-            if (answer is SteamUGCQueryCompleted_t completed && Queries.TryGetValue(completed.m_handle.m_UGCQueryHandle, out Query query) && query.Released)
-                Queries.Remove(completed.m_handle.m_UGCQueryHandle);
-        }
+        /// <summary>Frees the query; its results can't be read after this.</summary>
+        public static bool ReleaseQueryUGCRequest(UGCQueryHandle_t handle) => Queries.Remove(handle.m_UGCQueryHandle);
 
         public static bool GetQueryUGCResult(UGCQueryHandle_t handle, uint index, out SteamUGCDetails_t pDetails)
         {

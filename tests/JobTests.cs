@@ -205,23 +205,28 @@ public class JobTests
     {
         using Game game = new Game().File("workshop/999.txt", "My Collection\n");
         string[] o = game.Run("click MODPACKS", "clipboard no link here", "click IMPORT COLLECTION", "click IMPORT", "show",
-            "clipboard https://example.invalid/?id=abc&id=999", "wait 2.1", "click IMPORT", "show", "click CANCEL", "show");
+            "clipboard https://example.invalid/?id=abc&id=999", "wait 2.1", "click IMPORT", "show",
+            "clipboard 999", "wait 2.1", "click IMPORT", "show", "click CANCEL", "show");
 
         Assert.Contains("Dialog: \"Clipboard did not contain a valid link!\"", o[5]);
         Assert.Contains("Dialog: \"Clipboard did not contain a valid link!\"", o[9]);
-        Assert.DoesNotContain("My Collection", o[9]);
-        Assert.DoesNotContain("Dialog:", o[11]);
+        Assert.Contains("Dialog: \"Clipboard did not contain a valid link!\"", o[13]);
+        Assert.DoesNotContain("My Collection", o[13]);
+        Assert.DoesNotContain("Dialog:", o[15]);
     }
 
-    [Fact]
-    public void J12_ImportCollection_GivesUpWhenSteamNeverAnswers()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void J12_ImportCollection_GivesUpWhenSteamFailsOrNeverAnswers(bool online)
     {
-        using Game game = new();
+        using Game game = online ? new Game().File("workshop/1.txt", "Another Collection\n") : new();
         string[] o = game.Run("click MODPACKS", $"clipboard {Collection}", "click IMPORT COLLECTION", "click IMPORT", "show", "wait 10", "show", "wait 2", "show");
 
         Assert.Contains("Dialog: \"Waiting for Steam API...\" buttons: IMPORT (greyed) | CANCEL (greyed)", o[5]);
         Assert.Contains("Dialog: \"Something went wrong :(\"", o[7]);
         Assert.DoesNotContain("Dialog:", o[9]);
+        Assert.DoesNotContain("modpack \"", o[9]);
     }
 
     [Fact]

@@ -7,14 +7,19 @@ namespace Tests;
 public class RuleTests
 {
     [Fact]
-    public void EmptyOrMalformedPackFile_LoadsUnnamedAndKeyedByItsFileName()
+    public void EmptyOrMalformedFiles_LoadAsUnnamedPacksKeyedByTheirFileNames()
     {
-        using Game game = new Game().File("modpacks/EMPTY001.mp", "").File("modpacks/ODD00002.mp", "{\"Other\": 1}")
+        using Game game = new Game().File("modpacks/EMPTY001.mp", "").File("modpacks/ODD00002.mp", "{\"Other\": 1}").File("modpacks/CUT00003.mp", "{\"Name\": \"Cut")
             .File("modpacks/settings.json", "{\"ActiveModpacksHashes\": [\"EMPTY001\"], \"HasImportedModPresets\": true}");
         string screen = game.Run("click MODPACKS", "show")[2];
 
         Assert.Contains("modpack \"\" \"1 mods\" [x]", screen);
-        Assert.Contains("modpack \"\" \"1 mods\" [ ]", screen);
+        Assert.Equal(2, screen.Split("modpack \"\" \"1 mods\" [ ]").Length - 1);
+
+        using Game cutSettings = new Game().Pack("AAAA0001", "Kept").File("modpacks/settings.json", "{\"HasImported");
+        cutSettings.Start("click MODPACKS", "edit Kept", "type Renamed", "wait 3", "show").Until("Mods:");
+        Assert.Contains("\"Renamed\"", cutSettings.Read("modpacks/AAAA0001.mp"));
+        cutSettings.Quit();
     }
 
     [Fact]
