@@ -31,9 +31,10 @@ static class SteamAPIIntegration
             // Only what follows the first "id=" is parsed. Extra parameters after it make TryParse
             // fail. A missing marker gives false, and null text raises an exception, which the
             // catch turns into false.
-            if (text.IndexOf("id=") < 0)
+            int index = text.IndexOf("id=");
+            if (index < 0)
                 return false;
-            var substr = text.Substring(text.IndexOf("id=") + 3);
+            var substr = text.Substring(index + 3);
             if (uint.TryParse(substr, out var idUInt))
             {
                 id = idUInt;

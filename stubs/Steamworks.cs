@@ -129,7 +129,7 @@ namespace Steamworks
             var call = new SteamAPICall_t { m_SteamAPICall = ++LastHandle };
             if (Directory.Exists(WorkshopPath) && Queries.TryGetValue(handle.m_UGCQueryHandle, out Query query))
             {
-                bool found = query.Ids.All(x => File.Exists(Path.Combine(WorkshopPath, x.m_PublishedFileId + ".txt")));
+                bool found = query.Ids.All(x => File.Exists(ItemPath(x)));
                 SteamAPI.Answers[call.m_SteamAPICall] = new SteamUGCQueryCompleted_t { m_handle = handle, m_eResult = found ? EResult.k_EResultOK : EResult.k_EResultFileNotFound };
             }
             return call;
@@ -164,9 +164,11 @@ namespace Steamworks
         private static string[] ReadItem(UGCQueryHandle_t handle, uint index, out Query query)
         {
             if (!Queries.TryGetValue(handle.m_UGCQueryHandle, out query) || index >= query.Ids.Length) return null;
-            string path = Path.Combine(WorkshopPath, query.Ids[index].m_PublishedFileId + ".txt");
+            string path = ItemPath(query.Ids[index]);
             return File.Exists(path) ? File.ReadAllLines(path) : null;
         }
+
+        private static string ItemPath(PublishedFileId_t id) => Path.Combine(WorkshopPath, id.m_PublishedFileId + ".txt");
 
         private static PublishedFileId_t[] Children(string[] lines) =>
             lines.Skip(1).Where(x => ulong.TryParse(x.Trim(), out _)).Select(x => new PublishedFileId_t(ulong.Parse(x.Trim()))).ToArray();
