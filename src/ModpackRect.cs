@@ -122,7 +122,7 @@ namespace Modpacks
                 Modpack.NameChanged = false;
             }
 
-            InfoLabel.text = ($"{Modpack.ModIds.Count} mods");
+            InfoLabel.text = $"{Modpack.ModIds.Count} mods";
 
             NameLabel.color = colorEdge;
             InfoLabel.color = colorEdge.MidToDark();
@@ -142,7 +142,7 @@ namespace Modpacks
             get
             {
                 // The hover area reaches 5 px beyond the top and bottom edges.
-                return base.MousePos.x > 0 && base.MousePos.y >= -5 && base.MousePos.x < base.size.x && base.MousePos.y < base.size.y + 5;
+                return MousePos.x > 0 && MousePos.y >= -5 && MousePos.x < size.x && MousePos.y < size.y + 5;
             }
         }
     }

@@ -119,7 +119,7 @@ namespace Modpacks
             for (int i = 0; i < 9; ++i)
             {
                 string presetString = Plugin.OptionsMenu.ModPresets[i].Value;
-                string[] presetMods = presetString.Split(new char[1] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] presetMods = presetString.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
                 // A preset with just one line is treated as empty and skipped.
                 if (presetMods.Length == 1)
                 {

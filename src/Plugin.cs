@@ -301,7 +301,7 @@ class Plugin : BaseUnityPlugin
                 ModButton._ButtonAboveSeparator = null;
 
             // The Rain World dummy entry is left out of the non-member section.
-            var workshopButtons = self.modButtons.Where(x => !ModpacksManager.CurrentEditedModpack.ModIds.Contains(x.ModID) && (object)x.itf != (object)ModButton.RainWorldDummy);
+            var workshopButtons = self.modButtons.Where(x => !ModpacksManager.CurrentEditedModpack.ModIds.Contains(x.ModID) && x.itf != ModButton.RainWorldDummy);
             self.sortedModButtons.AddRange(workshopButtons);
             // workshopButtons is a lazy query, so Count and First each re-run the filter over
             // modButtons.

@@ -35,9 +35,8 @@ static class SteamAPIIntegration
             if (index < 0)
                 return false;
             var substr = text.Substring(index + 3);
-            if (uint.TryParse(substr, out var idUInt))
+            if (uint.TryParse(substr, out id))
             {
-                id = idUInt;
                 return true;
             }
         }
