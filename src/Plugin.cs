@@ -318,7 +318,7 @@ class Plugin : BaseUnityPlugin
         }
     }
 
-    void ModButton_Signal(On.Menu.Remix.MenuModList.ModButton.orig_Signal orig, ModButton self, UIfocusable self2)
+    void ModButton_Signal(On.Menu.Remix.MenuModList.ModButton.orig_Signal orig, ModButton self, UIfocusable trigger)
     {
         if (ModpacksManager.CurrentEditedModpack != null)
         {
@@ -381,7 +381,7 @@ class Plugin : BaseUnityPlugin
         }
         else
         {
-            orig(self, self2);
+            orig(self, trigger);
         }
     }
 
