@@ -52,7 +52,7 @@ namespace Modpacks
                 ModIds.Add(value);
             }
             // This mod's own id is always added, so every pack keeps this mod enabled.
-            ModIds.Add("Solvifen.ModPresets");
+            ModIds.Add(Plugin.MOD_ID);
             ActualPath = actualPath;
             // Set after Name, so the constructor itself leaves UnsavedChanges set to true.
             Hash = hash;

@@ -116,7 +116,7 @@ namespace Modpacks
                 return;
             
             // Reads the nine stored presets once in total, guarded by the saved flag.
-            for (int i = 0; i < 9; ++i)
+            for (int i = 0; i < Plugin.OptionsMenu.ModPresets.Length; ++i)
             {
                 string presetString = Plugin.OptionsMenu.ModPresets[i].Value;
                 string[] presetMods = presetString.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
@@ -223,7 +223,7 @@ namespace Modpacks
                     anyNotFound = true;
             }
             // This mod stays enabled even if no pack lists it.
-            TrySelectMod("Solvifen.ModPresets");
+            TrySelectMod(Plugin.MOD_ID);
             ConfigContainer.menuTab.modList.RefreshAllButtons();
 
             ModdingMenu.instance.ShowAlert($"Selected {selected} mods from {activeModpacks.Count()} modpacks!");
@@ -259,7 +259,7 @@ namespace Modpacks
                     found++;
                 }
             }
-            newModpack.ModIds.Add("Solvifen.ModPresets");
+            newModpack.ModIds.Add(Plugin.MOD_ID);
 
             if (found != modWorkshopIds.Length)
             {

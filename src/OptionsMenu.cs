@@ -17,7 +17,7 @@ namespace Modpacks
             // the default value.
             ModPresets = new Configurable<string>[9];
             for (int i = 0; i < ModPresets.Length; i++)
-                ModPresets[i] = config.Bind(string.Format("ModPresets_ModPreset{0}", i), "Solvifen.ModPresets");
+                ModPresets[i] = config.Bind(string.Format("ModPresets_ModPreset{0}", i), Plugin.MOD_ID);
         }
 
         public override void Initialize()
